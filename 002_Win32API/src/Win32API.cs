@@ -33,14 +33,10 @@ namespace Win32API
    #endregion
 
    #region POINT
-   /// <summary>
-   /// Coordinates are unsigned here, so negative screen positions, such as those on a monitor left
-   /// of the primary, appear as large values.
-   /// </summary>
    public struct POINT
    {
-      public uint x ;
-      public uint y ;
+      public int x ;
+      public int y ;
    }
    #endregion
 
@@ -207,13 +203,6 @@ namespace Win32API
       [DllImport("user32.dll")]
       public extern static IntPtr GetDesktopWindow() ;
 
-      /// <summary>
-      /// Shared by IsAppWindow, IsToolWindow and IsPopUpWindow, so these calls are not thread-safe:
-      /// concurrent calls on different windows can read each other's styles. The field is never
-      /// reset between calls.
-      /// </summary>
-      static WINDOWINFO wInfo = new WINDOWINFO() ;
-
       [DllImport("user32.dll")]
       public extern static bool IsWindowEnabled(IntPtr hWnd) ;
 
@@ -252,9 +241,10 @@ namespace Win32API
 
       public static bool IsAppWindow(IntPtr hWnd)
       {
-         // cbSize is never set before this call, and the return value is ignored. If the call
-         // fails, the test below reads whatever styles the previous call left in the shared field.
-         GetWindowInfo(hWnd, ref wInfo) ;
+         // Each call reads its own window only; a handle that is no window has no styles.
+         WINDOWINFO wInfo = new WINDOWINFO() ;
+         if (!GetWindowInfo(hWnd, ref wInfo))
+            return false ;
 
          // 0x40000 is the WS_EX_APPWINDOW extended style bit; the window counts as an app window
          // only when this bit is set explicitly.
@@ -266,7 +256,9 @@ namespace Win32API
 
       public static bool IsToolWindow(IntPtr hWnd)
       {
-         GetWindowInfo(hWnd, ref wInfo) ;
+         WINDOWINFO wInfo = new WINDOWINFO() ;
+         if (!GetWindowInfo(hWnd, ref wInfo))
+            return false ;
 
          // 0x080 is the WS_EX_TOOLWINDOW extended style bit.
          if ((wInfo.dwExStyle & 0x080) != 0)
@@ -277,7 +269,9 @@ namespace Win32API
 
       public static bool IsPopUpWindow(IntPtr hWnd)
       {
-         GetWindowInfo(hWnd, ref wInfo) ;
+         WINDOWINFO wInfo = new WINDOWINFO() ;
+         if (!GetWindowInfo(hWnd, ref wInfo))
+            return false ;
 
          // All three of WS_POPUP (0x80000000), WS_BORDER (0x00800000) and WS_SYSMENU (0x00080000)
          // must be present. A popup lacking a border or a system menu returns false.
@@ -294,26 +288,23 @@ namespace Win32API
    #region DLLs
    public static class DLLs
    {
-      /// <summary>
-      /// The flags parameter is declared as long (64-bit) although the native flags are 32-bit, so
-      /// the stack layout for this call differs from the native signature.
-      /// </summary>
-      [DllImport("kernel32.dll")]
-      public extern static IntPtr LoadLibraryEx(string lpFileName, IntPtr hFile, long dwFlags);
+      [DllImport("kernel32.dll", SetLastError = true)]
+      public extern static IntPtr LoadLibraryEx(string lpFileName, IntPtr hFile, uint dwFlags);
 
-      [DllImport("kernel32.dll")]
+      [DllImport("kernel32.dll", SetLastError = true)]
       public extern static bool FreeLibrary(IntPtr hModule);
 
-      [DllImport("kernel32.dll")]
+      [DllImport("kernel32.dll", SetLastError = true)]
       public extern static IntPtr LoadLibrary(string lpFileName);
 
       /// <summary>
-      /// Without SetLastError = true on the other imports, this value may have been overwritten by
-      /// the runtime and need not reflect the preceding call. Marshal.GetLastWin32Error is the
-      /// usual companion to SetLastError.
+      /// The error that the last of the calls above left, as the runtime saved it right after
+      /// that call.
       /// </summary>
-      [DllImport("kernel32.dll")]
-      public extern static long GetLastError();
+      public static long GetLastError()
+      {
+         return Marshal.GetLastWin32Error() ;
+         }
       }
    #endregion
 
@@ -337,7 +328,7 @@ namespace Win32API
       public extern static int InternetAutodialHangup(int dwReserved);
 
       [DllImport("wininet.dll", EntryPoint = "InternetCanonicalizeUrlA")]
-      public extern static void InternetCanonicalizeUrl(string lpszUrl, string lpszBuffer, int lpdwBufferLength, int dwFlags);
+      public extern static void InternetCanonicalizeUrl(string lpszUrl, StringBuilder lpszBuffer, ref int lpdwBufferLength, int dwFlags);
 
       [DllImport("wininet.dll", EntryPoint = "InternetCheckConnectionA")]
       public extern static int InternetCheckConnection(string lpszUrl, int dwFlags, int dwReserved);
