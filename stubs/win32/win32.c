@@ -373,19 +373,18 @@ uint32_t PrivateExtractIcons(const char *file, int index, int cx, int cy, HANDLE
    for IMAGE_CURSOR (2). */
 int LoadImageA(int instance, const char *name, int type, int cx, int cy, int load)
 {
-   char magic[2] = { 0 };
+   char magic[2];
    FILE *f;
+   int bitmap;
    if (!(load & 0x10) || type < 0 || type > 2)
       return 0;
    if (type)
       return image_count(name, type) > 0 ? new_handle(type == 1 ? ICON : CURSOR) : 0;
    f = fopen(name, "rb");
-   if (!f)
-      return 0;
-   if (fread(magic, 1, 2, f) != 2 || memcmp(magic, "BM", 2))
-      magic[0] = 0;
-   fclose(f);
-   return magic[0] ? new_handle(BITMAP) : 0;
+   bitmap = f && fread(magic, 1, 2, f) == 2 && !memcmp(magic, "BM", 2);
+   if (f)
+      fclose(f);
+   return bitmap ? new_handle(BITMAP) : 0;
 }
 
 /* The predefined icons IDI_APPLICATION (32512) to IDI_SHIELD (32518). */
