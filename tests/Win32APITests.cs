@@ -81,18 +81,18 @@ public class Win32APITests
         Assert.True(Messages.PostMessage((IntPtr)0x200, 0x401, (IntPtr)3, (IntPtr)4));
         Assert.False(Messages.PostMessage((IntPtr)0x999, 0x400, IntPtr.Zero, IntPtr.Zero));
         Assert.True(Messages.WaitMessage());
-        Assert.True(Messages.GetMessage(ref msg, IntPtr.Zero, 0x401, 0x4FF));
+        Assert.Equal(1, Messages.GetMessage(ref msg, IntPtr.Zero, 0x401, 0x4FF));
         Assert.Equal((IntPtr)0x200, msg.hwnd);
-        Assert.Equal(3u, msg.wParam);
-        Assert.True(Messages.GetMessage(ref msg, (IntPtr)0x100, 0, 0));
+        Assert.Equal((IntPtr)3, msg.wParam);
+        Assert.Equal(1, Messages.GetMessage(ref msg, (IntPtr)0x100, 0, 0));
         Assert.Equal(0x400u, msg.message);
-        Assert.Equal(2u, msg.lParam);
+        Assert.Equal((IntPtr)2, msg.lParam);
 
         uint recipients = 0;
         Assert.True(Messages.BroadcastSystemMessage(0, ref recipients, 0x402, 0, 0) > 0);
         var quit = Task.Delay(200).ContinueWith(_ => Messages.PostMessage(IntPtr.Zero, 0x0012, IntPtr.Zero, IntPtr.Zero));
         var receivers = new List<IntPtr>();
-        while (Messages.GetMessage(ref msg, IntPtr.Zero, 0, 0))
+        while (Messages.GetMessage(ref msg, IntPtr.Zero, 0, 0) > 0)
             receivers.Add(msg.hwnd);
         Assert.True(await quit);
         Assert.Equal(new[] { 0x100, 0x200, 0x300, 0x400 }, receivers.ConvertAll(h => (int)h));
@@ -175,7 +175,7 @@ public class Win32APITests
     [Fact]
     public void ChecksConnectionsAndCanonicalizesUrls()
     {
-        Assert.NotEqual(0, WinINet.InternetOpen("tests", 0, null, null, 0));
+        Assert.NotEqual(IntPtr.Zero, WinINet.InternetOpen("tests", 0, null, null, 0));
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         string url = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";

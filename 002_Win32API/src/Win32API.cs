@@ -15,8 +15,8 @@ namespace Win32API
    {
       public IntPtr hwnd ;
       public uint   message ;
-      public uint   wParam ;
-      public uint   lParam ;
+      public IntPtr wParam ;
+      public IntPtr lParam ;
       public uint   time ;
       public POINT  pt ;
    }
@@ -124,7 +124,7 @@ namespace Win32API
       public extern static bool PostMessage(IntPtr hWnd, uint Msg, IntPtr wParam, IntPtr lParam) ;
 
       [DllImport("user32.dll")]
-      public extern static bool GetMessage(ref MSG lpMsg, IntPtr hWnd, uint wMsgFilterMin, uint wMsgFilterMax) ;
+      public extern static int GetMessage(ref MSG lpMsg, IntPtr hWnd, uint wMsgFilterMin, uint wMsgFilterMax) ;
 
       [DllImport("user32.dll")]
       public extern static bool SendMessageCallback(IntPtr hWnd, uint   Msg, uint   wParam, uint lParam, SendAsyncProcDelegate lpCallBack, IntPtr dwData) ;
@@ -136,7 +136,7 @@ namespace Win32API
       public delegate void SendAsyncProcDelegate(IntPtr hwnd, uint uMsg, IntPtr dwData, IntPtr lResult);
 
       [DllImport("user32.dll")]
-      public extern static long BroadcastSystemMessage( uint dwFlags, ref uint lpdwRecipients, uint  uiMessage, uint wParam, uint lParam);
+      public extern static int BroadcastSystemMessage( uint dwFlags, ref uint lpdwRecipients, uint  uiMessage, uint wParam, uint lParam);
 
       [DllImport("user32.dll")]
       public extern static bool WaitMessage() ;
@@ -242,7 +242,7 @@ namespace Win32API
       public static bool IsAppWindow(IntPtr hWnd)
       {
          // Each call reads its own window only; a handle that is no window has no styles.
-         WINDOWINFO wInfo = new WINDOWINFO() ;
+         WINDOWINFO wInfo = new WINDOWINFO() { cbSize = (uint)Marshal.SizeOf(typeof(WINDOWINFO)) } ;
          if (!GetWindowInfo(hWnd, ref wInfo))
             return false ;
 
@@ -256,7 +256,7 @@ namespace Win32API
 
       public static bool IsToolWindow(IntPtr hWnd)
       {
-         WINDOWINFO wInfo = new WINDOWINFO() ;
+         WINDOWINFO wInfo = new WINDOWINFO() { cbSize = (uint)Marshal.SizeOf(typeof(WINDOWINFO)) } ;
          if (!GetWindowInfo(hWnd, ref wInfo))
             return false ;
 
@@ -269,7 +269,7 @@ namespace Win32API
 
       public static bool IsPopUpWindow(IntPtr hWnd)
       {
-         WINDOWINFO wInfo = new WINDOWINFO() ;
+         WINDOWINFO wInfo = new WINDOWINFO() { cbSize = (uint)Marshal.SizeOf(typeof(WINDOWINFO)) } ;
          if (!GetWindowInfo(hWnd, ref wInfo))
             return false ;
 
@@ -313,10 +313,10 @@ namespace Win32API
    public static class WinINet
    {
       /// <summary>
-      /// ANSI entry points are used throughout, and handles come back as int.
+      /// ANSI entry points are used throughout, and the session handle comes back as IntPtr.
       /// </summary>
       [DllImport("wininet.dll", EntryPoint = "InternetOpenA")]
-      extern static public int InternetOpen(string lpszAgent, int dwAccessType, string lpszProxy, string lpszProxyBypass, int dwFlags);
+      extern static public IntPtr InternetOpen(string lpszAgent, int dwAccessType, string lpszProxy, string lpszProxyBypass, int dwFlags);
 
       [DllImport("wininet.dll")]
       public extern static int InternetAttemptConnect(int dwReserved);

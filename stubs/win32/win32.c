@@ -156,12 +156,14 @@ typedef struct {
    uint16_t atomWindowType, wCreatorVersion;
 } WINDOWINFO;
 
+/* Fails unless the caller has set cbSize, as the native call asks. */
 BOOL GetWindowInfo(HANDLE h, WINDOWINFO *info)
 {
    WINDOW w;
-   if (!find_window(h, &w))
+   if (info->cbSize != sizeof *info || !find_window(h, &w))
       return 0;
    memset(info, 0, sizeof *info);
+   info->cbSize = sizeof *info;
    info->dwStyle = w.style;
    info->dwExStyle = w.exstyle;
    return 1;
@@ -173,7 +175,7 @@ BOOL GetWindowInfo(HANDLE h, WINDOWINFO *info)
 #define WM_GETICON 0x007F
 #define MAXMSG 1024
 
-typedef struct { HANDLE hwnd; uint32_t message, wParam, lParam, time; int32_t x, y; } MSG;
+typedef struct { HANDLE hwnd; uint32_t message; uintptr_t wParam, lParam; uint32_t time; int32_t x, y; } MSG;
 
 static MSG queue[MAXMSG];
 static int queued;
@@ -186,7 +188,7 @@ static BOOL post(HANDLE h, uint32_t message, uintptr_t wParam, uintptr_t lParam)
    pthread_mutex_lock(&lock);
    ok = queued < MAXMSG;
    if (ok) {
-      MSG m = { h, message, (uint32_t)wParam, (uint32_t)lParam, (uint32_t)(now.tv_sec * 1000 + now.tv_nsec / 1000000), 0, 0 };
+      MSG m = { h, message, wParam, lParam, (uint32_t)(now.tv_sec * 1000 + now.tv_nsec / 1000000), 0, 0 };
       queue[queued++] = m;
       pthread_cond_broadcast(&posted);
    }
@@ -200,9 +202,13 @@ BOOL PostMessage(HANDLE h, uint32_t message, uintptr_t wParam, uintptr_t lParam)
    return (!h || find_window(h, &w)) && post(h, message, wParam, lParam);
 }
 
-/* Takes the oldest message for h (any, when h is 0) within min..max (any, when both are 0). */
-BOOL GetMessage(MSG *msg, HANDLE h, uint32_t min, uint32_t max)
+/* Takes the oldest message for h (any, when h is 0) within min..max (any, when both are 0);
+   -1 when h is no window. */
+int GetMessage(MSG *msg, HANDLE h, uint32_t min, uint32_t max)
 {
+   WINDOW w;
+   if (h && !find_window(h, &w))
+      return -1;
    pthread_mutex_lock(&lock);
    for (;;) {
       for (int i = 0; i < queued; i++) {
@@ -240,7 +246,7 @@ BOOL SendMessageCallback(HANDLE h, uint32_t message, uint32_t wParam, uint32_t l
    return 1;
 }
 
-int64_t BroadcastSystemMessage(uint32_t flags, uint32_t *recipients, uint32_t message, uint32_t wParam, uint32_t lParam)
+int32_t BroadcastSystemMessage(uint32_t flags, uint32_t *recipients, uint32_t message, uint32_t wParam, uint32_t lParam)
 {
    WINDOW w[MAXWIN];
    int n = read_windows(w);
@@ -417,9 +423,9 @@ BOOL FreeLibrary(HANDLE h) { return h && !dlclose(h); }
 
 /* ---- wininet ---- */
 
-int InternetOpenA(const char *agent, int access, const char *proxy, const char *bypass, int flags)
+HANDLE InternetOpenA(const char *agent, int access, const char *proxy, const char *bypass, int flags)
 {
-   return new_handle(INTERNET);
+   return (HANDLE)(intptr_t)new_handle(INTERNET);
 }
 
 /* True when a TCP connection to the URL's host and port (else the scheme's default) opens. */
