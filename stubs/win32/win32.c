@@ -1,5 +1,5 @@
 /* Stand-in for the Windows DLLs user32, kernel32, shell32, shlwapi and wininet, which these
-   machines lack. It exports just the entry points that 002_Win32API/src/Win32API.cs declares,
+   machines lack. It exports just the entry points that Win32API/Win32API.cs declares,
    with the parameter layouts declared there, as one library (libwin32.so), so that a handle one
    DLL gives is known to the others; Win32API.dll.config maps the five DLL names to it for Mono.
    The desktop's windows come from the text file that the environment variable
